@@ -108,7 +108,8 @@ namespace Subassembly
         if (compileResult.Errors.HasErrors == true)
         {
           // The error text is appended so the cause shows up in the exception message.
-          throw new System.ApplicationException("Failed to compile assembly from source!" + compileResult.Errors.ToString());
+          throw new System.ApplicationException("Failed to compile assembly from source!" + System.Environment.NewLine
+            + System.String.Join(System.Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(compileResult.Errors)));
         }
       }
     }

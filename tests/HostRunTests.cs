@@ -87,5 +87,21 @@ namespace Tests
       Assert.NotEqual(0, run.ExitCode);
       Assert.Contains("NullReferenceException", run.Error);
     }
+
+    [Fact]
+    public void TemplateThatDoesNotCompileIsReportedWithCompilerErrorsAndLeavesNoHelper()
+    {
+      Assert.Equal(0, RunHost().ExitCode);
+      string template = System.IO.File.ReadAllText(HostPath("ProxyDllTemplate.tpl"));
+      System.IO.File.WriteAllText(HostPath("ProxyDllTemplate.tpl"), template.Replace("Report(\"Draw\");", "Report(\"Draw\")"));
+      System.IO.File.SetLastWriteTime(HostPath("ProxyDllTemplate.tpl"), System.IO.File.GetLastWriteTime(HelperPath()).AddDays(1));
+
+      var run = RunHost();
+
+      Assert.NotEqual(0, run.ExitCode);
+      Assert.Contains("Failed to compile assembly from source!", run.Error);
+      Assert.Contains("error CS", run.Error);
+      Assert.False(System.IO.File.Exists(HelperPath()));
+    }
   }
 }
