@@ -20,7 +20,7 @@ namespace Tests
       _subassemblyFolder = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(_root, "subassembly")).FullName;
       System.IO.File.Copy(System.IO.Path.Combine(built, "Host.exe"), HostPath("Host.exe"));
       System.IO.File.Copy(System.IO.Path.Combine(built, "ProxyDllTemplate.tpl"), HostPath("ProxyDllTemplate.tpl"));
-      System.IO.File.Copy(System.IO.Path.Combine(built, "Bordstein_mit_Fase.dll"), HelperPath("Bordstein_mit_Fase.dll"));
+      System.IO.File.Copy(System.IO.Path.Combine(built, "Bordstein_mit_Fase.dll"), SubassemblyPath("Bordstein_mit_Fase.dll"));
     }
 
     public void Dispose()
@@ -33,14 +33,14 @@ namespace Tests
       return System.IO.Path.Combine(_hostFolder, name);
     }
 
-    private string HelperPath(string name = HelperName)
+    private string SubassemblyPath(string name = HelperName)
     {
       return System.IO.Path.Combine(_subassemblyFolder, name);
     }
 
     private (int ExitCode, string Output, string Error) RunHost()
     {
-      System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + HostPath("Host.exe") + "\" \"" + HelperPath("Bordstein_mit_Fase.dll") + "\"");
+      System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + HostPath("Host.exe") + "\" \"" + SubassemblyPath("Bordstein_mit_Fase.dll") + "\"");
       start.UseShellExecute = false;
       start.RedirectStandardOutput = true;
       start.RedirectStandardError = true;
@@ -63,7 +63,7 @@ namespace Tests
       Assert.Equal(
         new[] { "GetLogicalNames" + filled, "GetInputParameters" + filled, "GetOutputParameters" + filled, "Draw" + filled },
         run.Output.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries));
-      Assert.True(System.IO.File.Exists(HelperPath()));
+      Assert.True(System.IO.File.Exists(SubassemblyPath()));
       Assert.False(System.IO.File.Exists(HostPath(HelperName)));
     }
 
@@ -72,15 +72,15 @@ namespace Tests
     {
       Assert.Equal(0, RunHost().ExitCode);
       System.DateTime helperTime = new System.DateTime(2020, 1, 1);
-      System.IO.File.SetLastWriteTime(HelperPath(), helperTime);
+      System.IO.File.SetLastWriteTime(SubassemblyPath(), helperTime);
 
       System.IO.File.SetLastWriteTime(HostPath("ProxyDllTemplate.tpl"), helperTime.AddDays(-1));
       Assert.Equal(0, RunHost().ExitCode);
-      Assert.Equal(helperTime, System.IO.File.GetLastWriteTime(HelperPath()));
+      Assert.Equal(helperTime, System.IO.File.GetLastWriteTime(SubassemblyPath()));
 
       System.IO.File.SetLastWriteTime(HostPath("ProxyDllTemplate.tpl"), helperTime.AddDays(1));
       Assert.Equal(0, RunHost().ExitCode);
-      Assert.True(System.IO.File.GetLastWriteTime(HelperPath()) > helperTime.AddDays(1));
+      Assert.True(System.IO.File.GetLastWriteTime(SubassemblyPath()) > helperTime.AddDays(1));
 
       System.IO.File.Delete(HostPath("ProxyDllTemplate.tpl"));
       var run = RunHost();
@@ -94,14 +94,14 @@ namespace Tests
       Assert.Equal(0, RunHost().ExitCode);
       string template = System.IO.File.ReadAllText(HostPath("ProxyDllTemplate.tpl"));
       System.IO.File.WriteAllText(HostPath("ProxyDllTemplate.tpl"), template.Replace("Report(\"Draw\");", "Report(\"Draw\")"));
-      System.IO.File.SetLastWriteTime(HostPath("ProxyDllTemplate.tpl"), System.IO.File.GetLastWriteTime(HelperPath()).AddDays(1));
+      System.IO.File.SetLastWriteTime(HostPath("ProxyDllTemplate.tpl"), System.IO.File.GetLastWriteTime(SubassemblyPath()).AddDays(1));
 
       var run = RunHost();
 
       Assert.NotEqual(0, run.ExitCode);
       Assert.Contains("Failed to compile assembly from source!", run.Error);
       Assert.Contains("error CS", run.Error);
-      Assert.False(System.IO.File.Exists(HelperPath()));
+      Assert.False(System.IO.File.Exists(SubassemblyPath()));
     }
   }
 }
