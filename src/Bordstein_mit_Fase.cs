@@ -44,10 +44,6 @@ namespace Subassembly
         if (subassemblyDllTime < templateFileTime)
           needCompile = true;
       }
-      else
-      {
-        return;
-      }
 
       if (needCompile)
       {
@@ -79,8 +75,8 @@ namespace Subassembly
       try
       {
         System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFrom(dllFile);
-        // Passing true makes a missing type throw, and that lands in the catch below, leaving
-        // every field null.
+        // Passing true makes a missing type throw, and that lands in the catch below, which
+        // reports it with the helper's path.
         Type type_subassemblyProxy = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Bordstein_mit_Fase", true);
 
         _DrawMethod = type_subassemblyProxy.GetMethod("Draw");
@@ -90,8 +86,9 @@ namespace Subassembly
         
         _subassemblyProxy = System.Activator.CreateInstance(type_subassemblyProxy);
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+        throw new System.ApplicationException("Failed to load the proxy assembly " + dllFile + "!", ex);
       }
     }
 
@@ -115,8 +112,8 @@ namespace Subassembly
     }
 
     /// <summary>
-    /// If loading failed, _DrawMethod is null and this call throws a NullReferenceException; the
-    /// same holds for the other forwarding methods.
+    /// If the helper has no Draw method, _DrawMethod is null and this call throws a
+    /// NullReferenceException; the same holds for the other forwarding methods.
     /// </summary>
     public void Draw()
     {

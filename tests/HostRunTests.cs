@@ -68,7 +68,7 @@ namespace Tests
     }
 
     [Fact]
-    public void HelperIsRebuiltOnlyWhenTemplateIsNewerAndNotLoadedWithoutTemplate()
+    public void HelperIsRebuiltOnlyWhenTemplateIsNewerAndStillLoadedWithoutTemplate()
     {
       Assert.Equal(0, RunHost().ExitCode);
       System.DateTime helperTime = new System.DateTime(2020, 1, 1);
@@ -84,8 +84,8 @@ namespace Tests
 
       System.IO.File.Delete(HostPath("ProxyDllTemplate.tpl"));
       var run = RunHost();
-      Assert.NotEqual(0, run.ExitCode);
-      Assert.Contains("NullReferenceException", run.Error);
+      Assert.True(run.ExitCode == 0, run.Error);
+      Assert.Contains("Draw Bordstein_mit_Fase", run.Output);
     }
 
     [Fact]
