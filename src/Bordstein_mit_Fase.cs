@@ -54,10 +54,7 @@ namespace Subassembly
         sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "ef93bbdaf4714f079add7d6893de3ac4");
         sourceCodes = sourceCodes.Replace("%Version_Proxy%", "10.5.604.0");
 
-        string System_Windows_Forms = "System.Windows.Forms.dll";
-        string Microsoft_CSharp = "Microsoft.CSharp.dll";
-        string System_Dll = "System.dll";
-        string[] assemblies = { System_Windows_Forms, Microsoft_CSharp, System_Dll };
+        string[] assemblies = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
         // Remove the old helper first so a failed compile cannot leave a stale DLL that would be
         // loaded later.
